@@ -118,6 +118,11 @@ namespace MelbeBex.ViewModel.Forms
 
         #region Sort and Filter Implementation
 
+        protected override bool SupportsSortingCore
+        {
+            get { return true; }
+        }
+
         protected override bool IsSortedCore
         {
             // Sorted means any sort collection is set, even one holding no descriptions.

@@ -23,7 +23,12 @@ namespace MelbeBex.BusinessModel
         /// <summary>
         /// Checks a row; returns what is wrong with it, or null when it is valid.
         /// </summary>
-        protected internal abstract BcfValidatorMessage Validate(BcfRow row);
+        protected abstract BcfValidatorMessage Validate(BcfRow row);
+
+        internal BcfValidatorMessage ValidateInternal(BcfRow row)
+        {
+            return this.Validate(row);
+        }
 
         internal bool Tags(string columnName)
         {
@@ -207,7 +212,7 @@ namespace MelbeBex.BusinessModel
             {
                 foreach (BcfValidatorBase validator in row.GetTable().Behavior.Validators)
                 {
-                    this.Update(new BcfValidatorCell(validator, row), row.IsAttached ? validator.Validate(row) : null);
+                    this.Update(new BcfValidatorCell(validator, row), row.IsAttached ? validator.ValidateInternal(row) : null);
                 }
             }
         }
