@@ -82,6 +82,9 @@ namespace MelbeBex.ViewModel.Forms
                 // for the first time.
                 this.Update(BcfViewManagerNavigation.Normal);
             }
+            // Subscribed ahead of the CurrencyManager, so a Reset moves the position to the current
+            // row before the CurrencyManager reports it (Mono reports a position on every Reset).
+            this.listField.ListChanged += this.ListFieldListChanged;
             // Each source gets its own CurrencyManager from a fresh BindingContext, so its
             // position is not shared with other contexts.
             var currencyManager = (CurrencyManager)new BindingContext()[this.List];
@@ -90,7 +93,6 @@ namespace MelbeBex.ViewModel.Forms
             this.currencyManagerField = currencyManager;
             // Starts on the first row, or null when the list is empty.
             this.CurrentRowView = this.List.Count != 0 ? this.List.GetRowViewAt(0) : null;
-            this.listField.ListChanged += this.ListFieldListChanged;
         }
 
         private void UnWire()
@@ -536,6 +538,11 @@ namespace MelbeBex.ViewModel.Forms
         /// </summary>
         private void CurrencyManagerPositionChanged(object sender, EventArgs e)
         {
+            // A restore sets the current row itself, as in ListFieldListChanged.
+            if (this.currentNavigationKindField == BcfViewManagerNavigation.Restore)
+            {
+                return;
+            }
             // must set CurrentRowView whenever position changes. Data grid does not.
             // for example, if current row is moved when sorted then it will change and need to track it
             this.CurrentRowView = this.CurrencyManager.Count != 0 && this.CurrencyManager.Position != -1 && this.CurrencyManager.Position < this.CurrencyManager.Count ? (BcfRowView)this.CurrencyManager.Current : null;

@@ -81,7 +81,7 @@ namespace MelbeBex.ViewModel.Forms
                 transaction.Commit();
                 NavigationRepository.ClearUndoRepository();
             }
-            catch (BcfComputeException ex)
+            catch (Exception ex)
             {
                 if (transaction != null)
                 {
@@ -236,7 +236,7 @@ namespace MelbeBex.ViewModel.Forms
                 }
                 transaction.Commit();
             }
-            catch (BcfComputeException ex)
+            catch (Exception ex)
             {
                 transaction.Rollback(ex);
                 throw;

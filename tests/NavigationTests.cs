@@ -1,0 +1,274 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using MelbeBex.BusinessModel;
+using Xunit;
+
+namespace MelbeBex.ViewModel.Forms.Tests
+{
+    public class ShopSource : BcfBindingSource
+    {
+        public ShopSource(BcfBindingSourceBuilder builder)
+            : base(builder)
+        {
+        }
+    }
+
+    /// <summary>
+    /// A caller's manager: customers at the root, their orders in a branch.
+    /// </summary>
+    public class ShopNavigator : BcfHierarchicalViewManager
+    {
+        public ShopNavigator(BcfDataSet dataSet)
+            : base(dataSet)
+        {
+            this.Customers = this.AddRoot("Customers", "Customer");
+            this.Orders = this.AddBranch("CustomerOrders", this.Customers, "CustomerOrders");
+        }
+
+        public ShopSource Customers { get; private set; }
+
+        public ShopSource Orders { get; private set; }
+
+        public ShopSource AddRoot(string name, string tableName, Func<BcfBindingSourceBuilder, ShopSource> create = null)
+        {
+            return this.AddRootBindingSource(name, tableName, create ?? (builder => new ShopSource(builder)));
+        }
+
+        public ShopSource AddBranch(string name, BcfBindingSource parent, string relationName, Func<BcfBindingSourceBuilder, ShopSource> create = null)
+        {
+            return this.AddBranchBindingSource(name, parent, relationName, create ?? (builder => new ShopSource(builder)));
+        }
+    }
+
+    public class NavigationTests
+    {
+        private readonly BcfDataSet dataSet = Shop.Create();
+        private readonly BcfRow anna;
+        private readonly BcfRow ben;
+        private readonly BcfRow tea;
+        private readonly BcfRow jam;
+        private readonly BcfRow pie;
+        private readonly ShopNavigator navigator;
+        private readonly BindingContext bindingContext = new BindingContext();
+        private readonly List<string> navigated = new List<string>();
+
+        public NavigationTests()
+        {
+            this.anna = this.dataSet.AddCustomer("Anna");
+            this.ben = this.dataSet.AddCustomer("Ben");
+            this.tea = this.anna.AddOrder("Tea", 2);
+            this.jam = this.anna.AddOrder("Jam", 1);
+            this.pie = this.ben.AddOrder("Pie", 3);
+            this.navigator = new ShopNavigator(this.dataSet);
+            this.navigator.Navigated += (s, e) => this.navigated.Add("manager " + e.Kind);
+            this.navigator.Orders.Navigated += (s, e) => this.navigated.Add("orders " + e.Kind);
+        }
+
+        private CurrencyManager CustomersManager
+        {
+            get { return (CurrencyManager)this.bindingContext[this.navigator, "Customers"]; }
+        }
+
+        private CurrencyManager OrdersManager
+        {
+            get { return (CurrencyManager)this.bindingContext[this.navigator, "CustomerOrders"]; }
+        }
+
+        private object[] Selection()
+        {
+            var order = this.navigator.Orders.CurrentRow;
+            return new[] { this.navigator.Customers.CurrentRow["Name"].Value, order == null ? null : order["Item"].Value };
+        }
+
+        [Fact]
+        public void J12_TheBranchFollowsTheCurrentRowOfItsParent()
+        {
+            Assert.Same(this.navigator.Customers.CurrencyManager, this.CustomersManager);
+            Assert.Same(this.navigator.Orders.CurrencyManager, this.OrdersManager);
+            Assert.Same(this.navigator.CurrencyManager, this.navigator.GetRelatedCurrencyManager(null));
+            Assert.Equal(new object[] { "Anna", "Tea" }, this.Selection());
+            Assert.Equal(2, this.OrdersManager.Count);
+
+            this.CustomersManager.Position = 1;
+            Assert.Equal(new object[] { "Ben", "Pie" }, this.Selection());
+            Assert.Same(this.navigator.Orders.List.GetRowView(this.pie), this.OrdersManager.Current);
+            Assert.Equal(new[] { "orders Normal", "manager Normal" }, this.navigated);
+
+            this.navigator.Customers.CurrentRowView = this.navigator.Customers.List.GetRowView(this.anna);
+            Assert.Equal(0, this.CustomersManager.Position);
+            this.OrdersManager.Position = 1;
+            Assert.Same(this.jam, this.navigator.Orders.CurrentRow);
+
+            this.navigator.Customers.List.ApplySort("Name", System.ComponentModel.ListSortDirection.Descending);
+            Assert.Equal(1, this.CustomersManager.Position);
+            Assert.Same(this.anna, this.navigator.Customers.CurrentRow);
+            Assert.Throws<ArgumentException>(() => this.navigator.GetRelatedCurrencyManager("Invoices"));
+        }
+
+        [Fact]
+        public void J13_NavigateToMovesTheAncestorsFirst()
+        {
+            Assert.True(this.navigator.NavigateTo(this.pie));
+            Assert.Equal(new object[] { "Ben", "Pie" }, this.Selection());
+            Assert.Equal(0, this.CustomersManager.Position - 1);
+            Assert.True(this.navigator.Orders.NavigateTo(this.jam));
+            Assert.Equal(new object[] { "Anna", "Jam" }, this.Selection());
+            Assert.Equal(1, this.OrdersManager.Position);
+
+            var loose = this.dataSet.Tables["Order"].AddNewRow(new Dictionary<string, object> { { "Item", "Loose" } });
+            Assert.False(this.navigator.NavigateTo(loose));
+            Assert.False(this.navigator.NavigateTo(null));
+            Assert.Equal(new object[] { "Anna", "Jam" }, this.Selection());
+        }
+
+        [Fact]
+        public void J14_TheHistoryGoesBackAndForwardWithTheViewState()
+        {
+            var tab = 1;
+            var restored = new List<object>();
+            this.navigator.ViewStateCollect += (s, e) => e.ViewState.Add(tab);
+            this.navigator.ViewStateRestore += (s, e) => restored.AddRange(e.ViewState);
+            this.navigator.ClearNavigationHistory();
+            Assert.False(this.navigator.CanNavigateBackward());
+
+            this.navigator.NavigateTo(this.pie);
+            tab = 2;
+            this.navigator.NavigateTo(this.jam);
+            Assert.True(this.navigator.CanNavigateBackward());
+            Assert.False(this.navigator.CanNavigateForward());
+
+            this.navigated.Clear();
+            this.navigator.NavigateBackward();
+            Assert.Equal(new object[] { "Ben", "Pie" }, this.Selection());
+            Assert.Equal(new object[] { 1 }, restored);
+            Assert.Equal(1, this.CustomersManager.Position);
+            Assert.Contains("manager Restore", this.navigated);
+            this.navigator.NavigateBackward();
+            Assert.Equal(new object[] { "Anna", "Tea" }, this.Selection());
+            Assert.False(this.navigator.CanNavigateBackward());
+
+            this.navigator.NavigateForward();
+            this.navigator.NavigateForward();
+            Assert.Equal(new object[] { "Anna", "Jam" }, this.Selection());
+            Assert.False(this.navigator.CanNavigateForward());
+
+            this.navigator.ClearNavigationHistory();
+            Assert.False(this.navigator.CanNavigateBackward());
+        }
+
+        [Fact]
+        public void J15_ARecordBringsBackItsState()
+        {
+            var tab = 1;
+            var restored = new List<object>();
+            this.navigator.ViewStateCollect += (s, e) => e.ViewState.Add(tab);
+            this.navigator.ViewStateRestore += (s, e) => restored.AddRange(e.ViewState);
+            this.navigator.NavigateTo(this.jam);
+            var record = this.navigator.CreateNavigationStateRecord();
+
+            tab = 2;
+            this.navigator.NavigateTo(this.pie);
+            this.navigator.RestoreNavigationStateRecord(record);
+            Assert.Equal(new object[] { "Anna", "Jam" }, this.Selection());
+            Assert.Equal(new object[] { 1 }, restored);
+            Assert.Equal(1, this.OrdersManager.Position);
+
+            this.navigator.NavigateBackward();
+            Assert.Equal(new object[] { "Ben", "Pie" }, this.Selection());
+        }
+
+        [Fact]
+        public void J16_DisposingTheManagerDisposesWhatItMade()
+        {
+            var custom = this.navigator.CreateCustomView("Order", null);
+            var results = new BcfValidatorResultTableView(this.navigator);
+            var annaView = this.navigator.DefaultViews["Customer"].GetRowView(this.anna);
+            var disposed = 0;
+            this.navigator.Disposed += (s, e) => disposed++;
+
+            this.navigator.Dispose();
+            Assert.Equal(1, disposed);
+            Assert.True(custom.IsDisposed);
+            Assert.All(this.navigator.DefaultViews, view => Assert.True(view.IsDisposed));
+            Assert.False(annaView.IsAlive());
+            Assert.True(this.navigator.Customers.IsDisposed);
+            Assert.True(this.navigator.Orders.IsDisposed);
+            Assert.Throws<ObjectDisposedException>(() => this.navigator.Customers.CurrentRowView = null);
+            Assert.Throws<ObjectDisposedException>(() => this.navigator.Orders.NavigateTo(this.tea));
+
+            var count = custom.Count;
+            this.anna.AddOrder("Cake", 1);
+            Assert.Equal(count, custom.Count);
+            Assert.Empty(results);
+        }
+
+        [Fact]
+        public void AddingSourcesRefusesBadArguments()
+        {
+            var other = new ShopNavigator(Shop.Create());
+            Assert.Throws<ArgumentException>(() => this.navigator.AddRoot("Invoices", "Invoice"));
+            Assert.Throws<BcfComputeException>(() => this.navigator.AddRoot("Customers", "Customer"));
+            Assert.Throws<InvalidOperationException>(() => this.navigator.AddRoot("Buyers", "Customer", builder => null));
+            Assert.Throws<ArgumentException>(() => this.navigator.AddBranch("OrderItems", other.Customers, "CustomerOrders"));
+            Assert.Throws<ArgumentException>(() => this.navigator.AddBranch("OrderItems", this.navigator.Orders, "CustomerOrders"));
+            Assert.Throws<ArgumentException>(() => this.navigator.AddBranch("CustomerOrders", this.navigator.Customers, "CustomerOrders"));
+            Assert.Throws<InvalidOperationException>(() => this.navigator.AddBranch("OrderLines", this.navigator.Customers, "CustomerOrders", builder => null));
+
+            Assert.Equal(new[] { "Customers", "CustomerOrders" }, this.navigator.BindingSources.Select(source => source.Name));
+            this.navigator.NavigateTo(this.pie);
+            Assert.Equal(new[] { "orders Normal", "manager Normal" }, this.navigated);
+            Assert.True(this.navigator.CanNavigateBackward());
+        }
+
+        [Fact]
+        public void NavigateToRefusesDeletedRowsAndRowsOfAnotherTable()
+        {
+            Assert.Throws<ArgumentException>(() => this.navigator.Orders.NavigateTo(this.anna));
+            this.tea.Delete();
+            Assert.Throws<ArgumentException>(() => this.navigator.Orders.NavigateTo(this.tea));
+            Assert.Throws<ArgumentException>(() => this.navigator.NavigateTo(this.tea));
+
+            this.navigated.Clear();
+            this.navigator.NavigateTo(this.pie);
+            Assert.Equal(new[] { "orders Normal", "manager Normal" }, this.navigated);
+            Assert.True(this.navigator.CanNavigateBackward());
+        }
+
+        [Fact]
+        public void HistoryStepsWhoseRowWasDeletedAreSkipped()
+        {
+            this.navigator.NavigateTo(this.pie);
+            this.navigator.NavigateTo(this.jam);
+            this.pie.Delete();
+            this.navigator.NavigateBackward();
+            Assert.Equal(new object[] { "Anna", "Tea" }, this.Selection());
+            Assert.False(this.navigator.CanNavigateBackward());
+        }
+
+        [Fact]
+        public void NoHistoryIsRecordedWhileTrackingIsOff()
+        {
+            this.navigator.NavigationTrackingEnabled = false;
+            this.navigator.NavigateTo(this.pie);
+            Assert.False(this.navigator.CanNavigateBackward());
+            this.navigator.NavigationTrackingEnabled = true;
+            this.navigator.NavigateTo(this.jam);
+            Assert.True(this.navigator.CanNavigateBackward());
+        }
+
+        [Fact]
+        public void ADeleteUnderTheCurrentRowKeepsTheLastGoodPosition()
+        {
+            var cake = this.anna.AddOrder("Cake", 1);
+            this.OrdersManager.Position = 1;
+            this.jam.Delete();
+            Assert.Same(cake, this.navigator.Orders.CurrentRow);
+            Assert.Equal(1, this.OrdersManager.Position);
+            cake.Delete();
+            Assert.Same(this.tea, this.navigator.Orders.CurrentRow);
+            Assert.Equal(0, this.OrdersManager.Position);
+        }
+    }
+}
