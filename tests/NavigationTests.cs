@@ -112,7 +112,7 @@ namespace MelbeBex.ViewModel.Forms.Tests
         {
             Assert.True(this.navigator.NavigateTo(this.pie));
             Assert.Equal(new object[] { "Ben", "Pie" }, this.Selection());
-            Assert.Equal(0, this.CustomersManager.Position - 1);
+            Assert.Equal(1, this.CustomersManager.Position);
             Assert.True(this.navigator.Orders.NavigateTo(this.jam));
             Assert.Equal(new object[] { "Anna", "Jam" }, this.Selection());
             Assert.Equal(1, this.OrdersManager.Position);
