@@ -15,7 +15,6 @@ namespace MelbeBex.BusinessModel
     /// </summary>
     public class BcfDataSet
     {
-        private readonly string nameField;
         private readonly BcfModelObjectCollection<BcfTable> tablesField = new BcfModelObjectCollection<BcfTable>();
         private readonly BcfModelObjectCollection<BcfRelation> relationsField = new BcfModelObjectCollection<BcfRelation>();
         private readonly BcfDataSetBehavior behaviorField;
@@ -34,7 +33,6 @@ namespace MelbeBex.BusinessModel
 
         public BcfDataSet(BcfDataSetSetup dataSetSetup)
         {
-            this.nameField = dataSetSetup.Name;
             this.behaviorField = new BcfDataSetBehavior(dataSetSetup.BehaviorItems);
             this.validationResultsField = new BcfValidatorResultCollection(this);
             foreach (BcfTableSetup tableSetup in dataSetSetup.Tables)
@@ -48,11 +46,6 @@ namespace MelbeBex.BusinessModel
                 relation.ParentTable.ParentRelations.Add(relation);
                 relation.ChildTable.ChildRelations.Add(relation);
             }
-        }
-
-        public string Name
-        {
-            get { return this.nameField; }
         }
 
         public BcfModelObjectCollection<BcfTable> Tables

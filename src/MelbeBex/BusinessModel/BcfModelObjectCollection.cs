@@ -86,11 +86,6 @@ namespace MelbeBex.BusinessModel
             this.innerCollectionField = innerCollection;
         }
 
-        public int Count
-        {
-            get { return this.innerCollectionField.Count; }
-        }
-
         public T this[string name]
         {
             get { return this.innerCollectionField[name]; }

@@ -43,7 +43,7 @@ namespace MelbeBex.BusinessModel
             get { return this.childTableField; }
         }
 
-        public BcfRelationRule DeleteRule
+        internal BcfRelationRule DeleteRule
         {
             get { return this.deleteRuleField; }
         }
@@ -62,11 +62,6 @@ namespace MelbeBex.BusinessModel
         {
             this.rowField = row;
             this.relationField = relation;
-        }
-
-        public BcfRow Row
-        {
-            get { return this.rowField; }
         }
 
         public BcfRelation Relation
@@ -144,11 +139,6 @@ namespace MelbeBex.BusinessModel
             this.rowField = row;
             this.relationField = relation;
             this.childRowsField = new BcfRowCollection(row.GetTable().DataSet);
-        }
-
-        public BcfRow Row
-        {
-            get { return this.rowField; }
         }
 
         public BcfRelation Relation

@@ -53,7 +53,7 @@ namespace MelbeBex.BusinessModel
             get { return this.rowsField.Count; }
         }
 
-        public int IndexOf(BcfRow row)
+        internal int IndexOf(BcfRow row)
         {
             return this.rowsField.IndexOf(row);
         }

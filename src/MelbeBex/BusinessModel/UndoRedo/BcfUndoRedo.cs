@@ -87,11 +87,6 @@ namespace MelbeBex.BusinessModel.UndoRedo
             this.rowIndexField = rowIndex;
         }
 
-        public BcfRow Row
-        {
-            get { return this.rowField; }
-        }
-
         public void Undo()
         {
             int rowIndex;
@@ -118,11 +113,6 @@ namespace MelbeBex.BusinessModel.UndoRedo
             this.rowField = row;
             this.rowIndexField = rowIndex;
             this.parentIndexesField = parentIndexes;
-        }
-
-        public BcfRow Row
-        {
-            get { return this.rowField; }
         }
 
         public void Undo()
@@ -155,11 +145,6 @@ namespace MelbeBex.BusinessModel.UndoRedo
             this.oldIndexField = oldIndex;
             this.newParentRowField = newParentRow;
             this.newIndexField = newIndex;
-        }
-
-        public BcfRelatedRowCell Cell
-        {
-            get { return this.cellField; }
         }
 
         public void Undo()
