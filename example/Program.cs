@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using MelbeBex.BusinessModel;
 using MelbeBex.BusinessModel.Behaviors;
@@ -87,10 +88,10 @@ namespace MelbeBex.ViewModel.Forms.Example
         /// </summary>
         private static void AddCustomer(BcfDataSet dataSet, string name, string city, params object[] orders)
         {
-            var customer = dataSet.Tables["Customer"].AddNewRow(new System.Collections.Generic.Dictionary<string, object> { { "Name", name }, { "City", city } });
+            var customer = dataSet.Tables["Customer"].AddNewRow(new Dictionary<string, object> { { "Name", name }, { "City", city } });
             for (int i = 0; i < orders.Length; i += 2)
             {
-                var order = dataSet.Tables["Order"].AddNewRow(new System.Collections.Generic.Dictionary<string, object> { { "Item", orders[i] }, { "Amount", orders[i + 1] } });
+                var order = dataSet.Tables["Order"].AddNewRow(new Dictionary<string, object> { { "Item", orders[i] }, { "Amount", orders[i + 1] } });
                 customer.GetRelatedRowsCell("CustomerOrders").AddChildRow(order);
             }
         }

@@ -10,19 +10,15 @@ namespace MelbeBex.BusinessModel.Design
     /// </summary>
     public class BcfDataSetSetup
     {
-        private readonly string nameField;
         private readonly List<BcfDataSetBehaviorItemBase> behaviorItemsField = new List<BcfDataSetBehaviorItemBase>();
         private readonly List<BcfTableSetup> tablesField = new List<BcfTableSetup>();
         private readonly List<BcfRelationSetup> relationsField = new List<BcfRelationSetup>();
 
+        /// <summary>
+        /// The name says which schema this is to a reader; the data set does not keep it.
+        /// </summary>
         public BcfDataSetSetup(string name)
         {
-            this.nameField = name;
-        }
-
-        public string Name
-        {
-            get { return this.nameField; }
         }
 
         public List<BcfDataSetBehaviorItemBase> BehaviorItems
