@@ -119,6 +119,8 @@ namespace MelbeBex.ViewModel.Forms
 
 		private static int WithSortDirection(int result, ListSortDirection sortDirection)
 		{
+			// Only the sign is kept: CompareTo of Int16, Byte or Char returns the difference.
+			result = Math.Sign(result);
 			return sortDirection == ListSortDirection.Ascending ? result : -result;
 		}
 	}

@@ -519,8 +519,7 @@ namespace MelbeBex.ViewModel.Forms
 				BcfListSortComparer<BcfRowView> comparer = new BcfListSortComparer<BcfRowView> (SortDescriptions);
 				for (int i = 0; i < Count; i++) {
 					int result = comparer.Compare (innerListField [i], rowView);
-					// Only a result of exactly 1 counts as greater, so this relies on the comparer
-					// returning -1, 0 or 1.
+					// The comparer returns -1, 0 or 1, so a result of 1 means greater.
 					if (result == 1) {
 						rowIndex = i;
 						break;
@@ -735,7 +734,10 @@ namespace MelbeBex.ViewModel.Forms
 				} else {
 					newRowView = GetRowView (e.Row);
 				}
-				InsertRowView (newRowView);
+				// A deferred Add finds no row view when the default view has already dropped the row.
+				if (newRowView != null) {
+					InsertRowView (newRowView);
+				}
 			} else {
 				// When the action is not Add, the row is treated as removed.
 				BcfRowView rowView = GetRowView (e.Row);

@@ -103,8 +103,7 @@ namespace MelbeBex.ViewModel.Forms
                 for (int i = 0; i < Count; i++)
                 {
                     var row = Items[i];
-                    // Only a result of exactly 1 counts as "greater"; a comparer returning other
-                    // positive values would fall through to the end.
+                    // The comparer returns -1, 0 or 1, so a result of 1 means "greater".
                     if (comparer.Compare(row, resultView) == 1)
                     {
                         index = i;

@@ -37,6 +37,11 @@ namespace MelbeBex.ViewModel.Forms.Tests
         {
             get { return (string)this.GetValidatingRow()["Item"].Value; }
         }
+
+        public short Amount
+        {
+            get { return (short)(int)this.GetValidatingRow()["Amount"].Value; }
+        }
     }
 
     public class OrderResultTableView : BcfValidatorResultTableView<OrderResultView>
@@ -149,6 +154,19 @@ namespace MelbeBex.ViewModel.Forms.Tests
             this.anna.AddOrder("Milk", 0);
             Assert.Empty(changes);
             Assert.Equal(4, all.Count);
+        }
+
+        [Fact]
+        public void AShortPropertySortsTheResultListInOrder()
+        {
+            foreach (var amount in new[] { -20, -10, -30, -20 })
+            {
+                this.anna.AddOrder("Tea", amount);
+            }
+            var byAmount = new OrderResultTableView(new BcfViewManager(this.dataSet));
+            ((IBindingList)byAmount).ApplySort(TypeDescriptor.GetProperties(typeof(OrderResultView))["Amount"], ListSortDirection.Ascending);
+            this.anna.AddOrder("Tea", -25);
+            Assert.Equal(new short[] { -30, -25, -20, -20, -10 }, byAmount.Select(view => view.Amount));
         }
 
         [Fact]

@@ -172,6 +172,18 @@ namespace MelbeBex.ViewModel.Forms.Tests
         }
 
         [Fact]
+        public void AReleaseThatAddsAndDeletesARowLeavesCustomViewsRight()
+        {
+            var custom = this.manager.CreateCustomView("Customer", null);
+            var transaction = this.dataSet.BeginTransaction();
+            this.dataSet.AddCustomer("Abe").Delete();
+            this.dataSet.AddCustomer("Carl");
+            transaction.Commit();
+            Assert.Equal(new object[] { "Anna", "Ben", "Carl" }, Values(custom.BcfRowViews, "Name"));
+            Assert.False(this.manager.ProcessingDataSetChanges);
+        }
+
+        [Fact]
         public void J4_ViewsSortByNamesDescriptorsAndSeveralColumns()
         {
             var carl = this.dataSet.AddCustomer("Carl", "Bergen");
