@@ -81,6 +81,7 @@ namespace MelbeBex.ViewModel.Forms
                 // Picks the child view from the parent's current row, which also fills the list
                 // for the first time.
                 this.Update(BcfViewManagerNavigation.Normal);
+                this.ViewManager.EventsReleaseEnd += this.ViewManagerEventsReleaseEnd;
             }
             // Subscribed ahead of the CurrencyManager, so a Reset moves the position to the current
             // row before the CurrencyManager reports it (Mono reports a position on every Reset).
@@ -97,6 +98,7 @@ namespace MelbeBex.ViewModel.Forms
 
         private void UnWire()
         {
+            this.ViewManager.EventsReleaseEnd -= this.ViewManagerEventsReleaseEnd;
             foreach (var item in this.ChildBindingSources)
             {
                 this.ViewManager.RemoveBindingSource(item);
@@ -134,6 +136,25 @@ namespace MelbeBex.ViewModel.Forms
             {
                 // when the list is reset, ensure we are synchronized to the correct location given a sort may have occurred
                 this.AdjustCurrencyManager();
+            }
+        }
+
+        /// <summary>
+        /// Rows moved between parents leave the table's rows as they are, so once a release has
+        /// ended the list is filtered again where it no longer holds exactly the children of the
+        /// parent's current row; a current row that left it gives way to the default active row.
+        /// </summary>
+        private void ViewManagerEventsReleaseEnd(object sender, EventArgs e)
+        {
+            if (this.List.Items.All(rowView => rowView.IsVirtual() || rowView.IsFakeRowView() || this.RowViewFilter(rowView)) &&
+                this.CurrentTableView.BcfRowViews.All(rowView => rowView.IsVirtual() || this.List.Items.Contains(rowView)))
+            {
+                return;
+            }
+            this.List.ApplyFilter(true);
+            if (!this.List.Items.Contains(this.CurrentRowView))
+            {
+                this.CurrentRowView = this.GetDefaultActiveRowViewInternal();
             }
         }
 
@@ -287,8 +308,8 @@ namespace MelbeBex.ViewModel.Forms
 
         /// <summary>
         /// Tries, in order, the saved row view if still alive, the row view of the saved row if
-        /// that row is in Normal state, the current row view if still listed, and finally the first
-        /// row; returns null for an empty list.
+        /// that row is in Normal state, each only while the list holds it, the current row view if
+        /// still listed, and finally the first row; returns null for an empty list.
         /// </summary>
         private BcfRowView GetRowViewToRestore()
         {
@@ -297,7 +318,7 @@ namespace MelbeBex.ViewModel.Forms
             if (this.NavigationRow.RowView != null)
             {
                 this.NavigationRow.RowView.TryGetTarget(out rowView);
-                if (rowView != null && !rowView.IsAlive())
+                if (rowView != null && (!rowView.IsAlive() || this.List.IndexOf(rowView) == -1))
                 {
                     rowView = null;
                 }
@@ -308,7 +329,7 @@ namespace MelbeBex.ViewModel.Forms
                 this.NavigationRow.Row.TryGetTarget(out row);
                 if (row != null && row.GetRowState() == BcfRowState.Normal)
                 {
-                    rowView = this.CurrentTableView.GetRowView(row);
+                    rowView = this.List.GetContainedRowView(row);
                 }
             }
 
@@ -538,9 +559,14 @@ namespace MelbeBex.ViewModel.Forms
         /// </summary>
         private void CurrencyManagerPositionChanged(object sender, EventArgs e)
         {
-            // A restore sets the current row itself, as in ListFieldListChanged.
+            // A restore sets the current row itself, as in ListFieldListChanged; the last good
+            // position still follows it.
             if (this.currentNavigationKindField == BcfViewManagerNavigation.Restore)
             {
+                if (this.CurrencyManager.Position != -1)
+                {
+                    this.lastGoodPosition = this.CurrencyManager.Position;
+                }
                 return;
             }
             // must set CurrentRowView whenever position changes. Data grid does not.
@@ -608,13 +634,16 @@ namespace MelbeBex.ViewModel.Forms
             }
             // The parent is moved first so that this list holds the parent's children before the
             // row is looked up in it.
-            this.ParentBindingSource.NavigateTo(parentRow);
+            if (!this.ParentBindingSource.NavigateTo(parentRow))
+            {
+                return false;
+            }
             return this.SetCurrentRow(destinationRow);
         }
 
         private bool SetCurrentRow(BcfRow destinationRow)
         {
-            var item = this.List.GetRowView(destinationRow);
+            var item = this.List.GetContainedRowView(destinationRow);
             if (item == null)
             {
                 return false;

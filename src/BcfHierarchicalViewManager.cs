@@ -21,8 +21,10 @@ namespace MelbeBex.ViewModel.Forms
         {
             navigationRepositoryField = new BcfNavigationHelperDataSet();
             // The view table holds exactly one row; First() is used for it everywhere. Its view
-            // state starts as an empty array so comparisons with SequenceEqual never see null.
+            // state starts as an empty array so comparisons with SequenceEqual never see null;
+            // the history is cleared, so no step back returns to the null before it.
             NavigationRepository.BcfViewTable.AddNewRow(null).ViewState = new object[] { };
+            ClearNavigationHistory();
             bindingSourcesInternalField = new BcfModelObjectCollection<BcfBindingSource>();
             bindingSourcesField = new BcfBindingSourceCollection(bindingSourcesInternalField);
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using MelbeBex.BusinessModel;
+using MelbeBex.BusinessModel.Design;
 using Xunit;
 
 namespace MelbeBex.ViewModel.Forms.Tests
@@ -16,9 +17,30 @@ namespace MelbeBex.ViewModel.Forms.Tests
     }
 
     /// <summary>
-    /// A caller's manager: customers at the root, their orders in a branch.
+    /// A caller's manager, whose sources the caller adds.
     /// </summary>
-    public class ShopNavigator : BcfHierarchicalViewManager
+    public class Navigator : BcfHierarchicalViewManager
+    {
+        public Navigator(BcfDataSet dataSet)
+            : base(dataSet)
+        {
+        }
+
+        public ShopSource AddRoot(string name, string tableName, Func<BcfBindingSourceBuilder, ShopSource> create = null)
+        {
+            return this.AddRootBindingSource(name, tableName, create ?? (builder => new ShopSource(builder)));
+        }
+
+        public ShopSource AddBranch(string name, BcfBindingSource parent, string relationName, Func<BcfBindingSourceBuilder, ShopSource> create = null)
+        {
+            return this.AddBranchBindingSource(name, parent, relationName, create ?? (builder => new ShopSource(builder)));
+        }
+    }
+
+    /// <summary>
+    /// Customers at the root, their orders in a branch.
+    /// </summary>
+    public class ShopNavigator : Navigator
     {
         public ShopNavigator(BcfDataSet dataSet)
             : base(dataSet)
@@ -30,16 +52,6 @@ namespace MelbeBex.ViewModel.Forms.Tests
         public ShopSource Customers { get; private set; }
 
         public ShopSource Orders { get; private set; }
-
-        public ShopSource AddRoot(string name, string tableName, Func<BcfBindingSourceBuilder, ShopSource> create = null)
-        {
-            return this.AddRootBindingSource(name, tableName, create ?? (builder => new ShopSource(builder)));
-        }
-
-        public ShopSource AddBranch(string name, BcfBindingSource parent, string relationName, Func<BcfBindingSourceBuilder, ShopSource> create = null)
-        {
-            return this.AddBranchBindingSource(name, parent, relationName, create ?? (builder => new ShopSource(builder)));
-        }
     }
 
     public class NavigationTests
@@ -248,6 +260,12 @@ namespace MelbeBex.ViewModel.Forms.Tests
         }
 
         [Fact]
+        public void AManagerWithNoSourceHasNoHistory()
+        {
+            Assert.False(new Navigator(this.dataSet).CanNavigateBackward());
+        }
+
+        [Fact]
         public void NoHistoryIsRecordedWhileTrackingIsOff()
         {
             this.navigator.NavigationTrackingEnabled = false;
@@ -269,6 +287,136 @@ namespace MelbeBex.ViewModel.Forms.Tests
             cake.Delete();
             Assert.Same(this.tea, this.navigator.Orders.CurrentRow);
             Assert.Equal(0, this.OrdersManager.Position);
+        }
+    }
+
+    /// <summary>
+    /// Areas, their depots and the depots' trucks: sources three levels deep.
+    /// </summary>
+    public class FleetNavigationTests
+    {
+        private readonly BcfDataSet dataSet;
+        private readonly Dictionary<string, BcfRow> rows = new Dictionary<string, BcfRow>();
+        private readonly Navigator navigator;
+        private readonly ShopSource areas;
+        private readonly ShopSource depots;
+        private readonly ShopSource trucks;
+
+        public FleetNavigationTests()
+        {
+            var setup = new BcfDataSetSetup("Fleet");
+            var tables = new[] { "Area", "Depot", "Truck" }.Select(setup.AddTable).ToArray();
+            Array.ForEach(tables, table => table.AddColumn("Name"));
+            setup.AddRelation("AreaDepots", tables[0], tables[1], BcfRelationRule.None, BcfRelationRule.None);
+            setup.AddRelation("DepotTrucks", tables[1], tables[2], BcfRelationRule.None, BcfRelationRule.None);
+            this.dataSet = new BcfDataSet(setup);
+            this.Add("Area", "Spain", null);
+            this.Add("Area", "Norway", null);
+            this.Add("Depot", "Malaga", "Spain");
+            this.Add("Depot", "Toledo", "Spain");
+            this.Add("Depot", "Bodo", "Norway");
+            this.Add("Depot", "Lonely", null);
+            this.Add("Truck", "MA-1", "Malaga");
+            this.Add("Truck", "MA-2", "Malaga");
+            this.Add("Truck", "MA-3", "Malaga");
+            this.Add("Truck", "TR-1", "Toledo");
+            this.Add("Truck", "TR-2", "Toledo");
+            this.Add("Truck", "BO-1", "Bodo");
+            this.Add("Truck", "LO-1", "Lonely");
+            this.navigator = new Navigator(this.dataSet);
+            this.areas = this.navigator.AddRoot("Areas", "Area");
+            this.depots = this.navigator.AddBranch("Depots", this.areas, "AreaDepots");
+            this.trucks = this.navigator.AddBranch("Trucks", this.depots, "DepotTrucks");
+        }
+
+        /// <summary>
+        /// Adds a row in one transaction, under the named parent where one is given.
+        /// </summary>
+        private BcfRow Add(string table, string name, string parent)
+        {
+            var transaction = this.dataSet.BeginTransaction();
+            var row = this.rows[name] = this.dataSet.Tables[table].AddNewRow(new Dictionary<string, object> { { "Name", name } });
+            if (parent != null)
+            {
+                this.Attach(name, parent);
+            }
+            transaction.Commit();
+            return row;
+        }
+
+        private void Attach(string child, string parent)
+        {
+            this.rows[parent].GetRelatedRowsCell(this.rows[parent].GetTable().ParentRelations.Single()).AddChildRow(this.rows[child]);
+        }
+
+        private object[] Selection()
+        {
+            return new[] { this.areas, this.depots, this.trucks }.Select(source => source.CurrentRow["Name"].Value).ToArray();
+        }
+
+        [Fact]
+        public void ABranchListsTheChildrenOfItsParentsCurrentRowAfterRowsMove()
+        {
+            this.navigator.NavigateTo(this.rows["MA-2"]);
+            var changes = new List<string>();
+            this.trucks.List.ListChanged += (s, e) => changes.Add(e.ListChangedType.ToString());
+            this.trucks.Navigated += (s, e) => changes.Add("navigated");
+            this.Attach("TR-1", "Bodo");
+            Assert.Empty(changes);
+
+            var transaction = this.dataSet.BeginTransaction();
+            this.Attach("MA-2", "Toledo");
+            this.Attach("TR-2", "Malaga");
+            transaction.Commit();
+            Assert.Equal(new object[] { "MA-1", "MA-3", "TR-2" }, this.trucks.List.BcfRowViews.Select(rowView => rowView.GetValue("Name")));
+            Assert.Equal(new object[] { "Spain", "Malaga", "MA-1" }, this.Selection());
+            Assert.Equal(0, this.trucks.CurrencyManager.Position);
+
+            this.Add("Truck", "MA-4", null);
+            this.Attach("MA-4", "Malaga");
+            Assert.Equal(4, this.trucks.List.Count);
+            Assert.Same(this.rows["MA-4"], this.trucks.List.GetRowViewAt(3).GetRow());
+            Assert.Equal(new object[] { "Spain", "Malaga", "MA-1" }, this.Selection());
+        }
+
+        [Fact]
+        public void NavigateToARowWhoseAncestorCantBeReachedMovesNothing()
+        {
+            this.navigator.NavigateTo(this.rows["MA-2"]);
+            Assert.False(this.trucks.NavigateTo(this.rows["LO-1"]));
+            Assert.False(this.navigator.NavigateTo(this.rows["LO-1"]));
+            Assert.Equal(new object[] { "Spain", "Malaga", "MA-2" }, this.Selection());
+            Assert.Equal(1, this.trucks.CurrencyManager.Position);
+        }
+
+        [Fact]
+        public void ARestorePassesOverASavedRowThatLeftTheList()
+        {
+            this.navigator.NavigateTo(this.rows["MA-3"]);
+            var record = this.navigator.CreateNavigationStateRecord();
+            this.navigator.NavigateTo(this.rows["BO-1"]);
+            this.Attach("MA-3", "Toledo");
+            this.navigator.NavigateBackward();
+            Assert.Equal(new object[] { "Spain", "Malaga", "MA-1" }, this.Selection());
+            Assert.Equal(0, this.trucks.CurrencyManager.Position);
+
+            this.navigator.NavigateTo(this.rows["BO-1"]);
+            this.navigator.RestoreNavigationStateRecord(record);
+            Assert.Equal(new object[] { "Spain", "Malaga", "MA-1" }, this.Selection());
+            Assert.Equal(0, this.trucks.CurrencyManager.Position);
+        }
+
+        [Fact]
+        public void ADeleteAfterARestoreKeepsTheRestoredRow()
+        {
+            this.navigator.NavigateTo(this.rows["TR-1"]);
+            this.navigator.NavigateTo(this.rows["MA-2"]);
+            this.navigator.NavigateBackward();
+            this.Add("Truck", "TR-8", "Toledo");
+            this.Add("Truck", "TR-9", "Toledo");
+            this.rows["TR-8"].Delete();
+            Assert.Equal(new object[] { "Spain", "Toledo", "TR-1" }, this.Selection());
+            Assert.Equal(0, this.trucks.CurrencyManager.Position);
         }
     }
 }
