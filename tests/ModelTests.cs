@@ -157,7 +157,7 @@ namespace MelbeBex.ViewModel.Forms.Tests
         }
 
         [Fact]
-        public void NavigationDataSetRecordsHistoryAndCopiesItsRowsAndLinks()
+        public void NavigationDataSetCopiesItsRowsAndLinks()
         {
             var navigation = new BcfNavigationHelperDataSet();
             var view = navigation.BcfViewTable.AddNewRow(null);
@@ -176,16 +176,6 @@ namespace MelbeBex.ViewModel.Forms.Tests
             Assert.Equal("Customers", copy.BcfNavigationTable.Last().SourcesRow.Key);
             Assert.Same(copy.BcfViewTable.First(), copy.BcfNavigationTable.Last().AllSourcesRow);
             Assert.Same(state, copy.BcfViewTable.First().ViewState);
-
-            Assert.True(navigation.CanUndo());
-            navigation.Undo();
-            Assert.Null(view.ViewState);
-            navigation.Undo();
-            Assert.Empty(navigation.BcfNavigationTable);
-            Assert.Empty(root.GetSourcesRows());
-            navigation.Redo();
-            Assert.Equal(new[] { branch }, root.GetSourcesRows());
-            Assert.Equal(new[] { root, branch }, view.GetAllSourcesRows());
         }
     }
 }

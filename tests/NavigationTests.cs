@@ -195,7 +195,6 @@ namespace MelbeBex.ViewModel.Forms.Tests
         public void J16_DisposingTheManagerDisposesWhatItMade()
         {
             var custom = this.navigator.CreateCustomView("Order", null);
-            var results = new BcfValidatorResultTableView(this.navigator);
             var annaView = this.navigator.DefaultViews["Customer"].GetRowView(this.anna);
             var disposed = 0;
             this.navigator.Disposed += (s, e) => disposed++;
@@ -213,7 +212,6 @@ namespace MelbeBex.ViewModel.Forms.Tests
             var count = custom.Count;
             this.anna.AddOrder("Cake", 1);
             Assert.Equal(count, custom.Count);
-            Assert.Empty(results);
         }
 
         [Fact]

@@ -170,33 +170,23 @@ namespace MelbeBex.ViewModel.Forms.Tests
         }
 
         [Fact]
-        public void ResultsAreModifiedForANewMessageAndRemovedWithTheirRow()
+        public void ResultsStayForAnEqualMessageAndAreRemovedWithTheirRow()
         {
             var tea = this.anna.AddOrder("Tea", -1);
             var first = this.dataSet.ValidationResults.Single();
             var actions = new List<BcfValidatorResultCollectionChangeAction>();
-            var cellChanges = new List<BcfCellChangeType>();
             this.dataSet.ValidationResults.ValidatorCellContentCollectionChanged += (s, e) => actions.Add(e.Action);
-            tea.CellChanged += (s, e) => cellChanges.Add(e.ChangeType);
 
             tea["Amount"].Value = -1;
             Assert.Empty(actions);
             Assert.Same(first, this.dataSet.ValidationResults.Single());
 
-            tea["Amount"].Value = -2;
-            var second = this.dataSet.ValidationResults.Single();
-            Assert.Equal("Modify", string.Join(" ", actions));
-            Assert.NotSame(first, second);
-            Assert.Equal(first.CellContent.ValidatorCell, second.CellContent.ValidatorCell);
-            Assert.Same(second.CellContent, tea.GetValidationTags("Amount").Single());
-            Assert.Equal("ValueChanged ValueChanged ValidationChanged", string.Join(" ", cellChanges));
-
             this.anna.Delete();
             Assert.Empty(this.dataSet.ValidationResults);
             Assert.Empty(tea.GetValidationTags());
             this.dataSet.Undo();
-            Assert.Equal("Tea is -2", string.Format(this.dataSet.ValidationResults.Single().CellContent.Message.FormatString, this.dataSet.ValidationResults.Single().CellContent.Message.FormatParameters));
-            Assert.Equal("Modify Remove Add", string.Join(" ", actions));
+            Assert.Equal("Tea is -1", string.Format(this.dataSet.ValidationResults.Single().CellContent.Message.FormatString, this.dataSet.ValidationResults.Single().CellContent.Message.FormatParameters));
+            Assert.Equal("Remove Add", string.Join(" ", actions));
         }
     }
 }

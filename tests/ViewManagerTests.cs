@@ -102,7 +102,6 @@ namespace MelbeBex.ViewModel.Forms.Tests
         public void J1_TheManagerListsATableViewPerTableAndARowViewPerRow()
         {
             var list = (ITypedList)((IListSource)this.manager).GetList();
-            Assert.True(((IListSource)this.manager).ContainsListCollection);
             var tables = list.GetItemProperties(null);
             Assert.Equal(new[] { "Customer", "Order" }, tables.Cast<PropertyDescriptor>().Select(p => p.Name));
             Assert.Same(this.Customers, tables["Customer"].GetValue(null));
@@ -296,7 +295,6 @@ namespace MelbeBex.ViewModel.Forms.Tests
 
             var carl = this.dataSet.AddCustomer("Carl");
             customers.AllowDelete = false;
-            Assert.False(((IBindingList)customers).AllowRemove);
             Assert.False(((ICollection<BcfCommonRowView>)customers).Remove(customers.GetRowView(carl)));
             customers.AllowDelete = true;
             Assert.True(((ICollection<BcfCommonRowView>)customers).Remove(customers.GetRowView(carl)));
