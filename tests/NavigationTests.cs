@@ -330,16 +330,15 @@ namespace MelbeBex.ViewModel.Forms.Tests
         /// <summary>
         /// Adds a row in one transaction, under the named parent where one is given.
         /// </summary>
-        private BcfRow Add(string table, string name, string parent)
+        private void Add(string table, string name, string parent)
         {
             var transaction = this.dataSet.BeginTransaction();
-            var row = this.rows[name] = this.dataSet.Tables[table].AddNewRow(new Dictionary<string, object> { { "Name", name } });
+            this.rows[name] = this.dataSet.Tables[table].AddNewRow(new Dictionary<string, object> { { "Name", name } });
             if (parent != null)
             {
                 this.Attach(name, parent);
             }
             transaction.Commit();
-            return row;
         }
 
         private void Attach(string child, string parent)
