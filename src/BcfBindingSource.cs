@@ -99,9 +99,14 @@ namespace MelbeBex.ViewModel.Forms
         private void UnWire()
         {
             this.ViewManager.EventsReleaseEnd -= this.ViewManagerEventsReleaseEnd;
-            foreach (var item in this.ChildBindingSources)
+            foreach (var item in this.ChildBindingSources.ToList())
             {
                 this.ViewManager.RemoveBindingSource(item);
+            }
+            // A disposed branch leaves its parent, so the parent's navigation no longer updates it.
+            if (this.ParentBindingSource != null)
+            {
+                this.ParentBindingSource.childBindingSourcesInternalField.Remove(this);
             }
         }
 

@@ -35,7 +35,8 @@ namespace MelbeBex.ViewModel.Forms
             // finalizer.
             if (disposing)
             {
-                foreach (BcfBindingSource source in BindingSources)
+                // A snapshot, since disposing a source removes its branches from the collection.
+                foreach (BcfBindingSource source in BindingSources.ToList())
                 {
                     source.Dispose();
                 }
@@ -175,6 +176,7 @@ namespace MelbeBex.ViewModel.Forms
             bindingSource.Dispose();
             bindingSource.NavigationRow.Delete();
             ClearNavigationHistory();
+            bindingSourcesInternalField.Remove(bindingSource);
             _InternalViewManager.RemoveBindingSourceProperty(bindingSource);
         }
 

@@ -35,6 +35,11 @@ namespace MelbeBex.ViewModel.Forms.Tests
         {
             return this.AddBranchBindingSource(name, parent, relationName, create ?? (builder => new ShopSource(builder)));
         }
+
+        public void Remove(BcfBindingSource source)
+        {
+            this.RemoveBindingSource(source);
+        }
     }
 
     /// <summary>
@@ -198,6 +203,11 @@ namespace MelbeBex.ViewModel.Forms.Tests
             var annaView = this.navigator.DefaultViews["Customer"].GetRowView(this.anna);
             var disposed = 0;
             this.navigator.Disposed += (s, e) => disposed++;
+            this.navigator.Remove(this.navigator.Orders);
+            Assert.True(this.navigator.Orders.IsDisposed);
+            Assert.Equal(new[] { "Customers" }, this.navigator.BindingSources.Select(source => source.Name));
+            this.navigator.NavigateTo(this.ben);
+            var orders = this.navigator.AddBranch("CustomerOrders", this.navigator.Customers, "CustomerOrders");
 
             this.navigator.Dispose();
             Assert.Equal(1, disposed);
@@ -205,9 +215,9 @@ namespace MelbeBex.ViewModel.Forms.Tests
             Assert.All(this.navigator.DefaultViews, view => Assert.True(view.IsDisposed));
             Assert.False(annaView.IsAlive());
             Assert.True(this.navigator.Customers.IsDisposed);
-            Assert.True(this.navigator.Orders.IsDisposed);
+            Assert.True(orders.IsDisposed);
             Assert.Throws<ObjectDisposedException>(() => this.navigator.Customers.CurrentRowView = null);
-            Assert.Throws<ObjectDisposedException>(() => this.navigator.Orders.NavigateTo(this.tea));
+            Assert.Throws<ObjectDisposedException>(() => orders.NavigateTo(this.tea));
 
             var count = custom.Count;
             this.anna.AddOrder("Cake", 1);

@@ -46,6 +46,12 @@ namespace MelbeBex.BusinessModel
             this.itemsField.Add(item);
         }
 
+        public void Remove(T item)
+        {
+            this.itemsByNameField.Remove(item.Name);
+            this.itemsField.Remove(item);
+        }
+
         public bool Contains(string name)
         {
             return this.itemsByNameField.ContainsKey(name);
