@@ -138,27 +138,28 @@ namespace MelbeBex.ViewModel.Forms
 
             BcfNavigationRow navigationRow;
             var allSources = NavigationRepository.BcfViewTable.First();
+            TBindingSource source;
             try
             {
                 navigationRow = NavigationRepository.BcfNavigationTable.AddNewRow(new Dictionary<string, object> { { "Key", name } });
                 navigationRow.SourcesRow = parent.NavigationRow;
                 navigationRow.AllSourcesRow = allSources;
+                // As in the root case, the factory runs before the commit, so a failing factory
+                // rolls the navigation row back.
+                source = createBindingSource(new BcfBindingSourceBuilder(this, relation.Name, navigationRow, parent));
+                if (source == null)
+                {
+                    throw ExceptionBuilder.CreateBindingSourceReturnedNull();
+                }
                 transaction.Commit();
                 NavigationRepository.ClearUndoRepository();
             }
-            catch (BcfComputeException ex)
+            catch (Exception ex)
             {
                 transaction.Rollback(ex);
                 throw;
             }
 
-            // Unlike the root case, the factory runs after the commit. If it throws or returns
-            // null, the navigation row has already been committed.
-            TBindingSource source = createBindingSource(new BcfBindingSourceBuilder(this, relation.Name, navigationRow, parent));
-            if (source == null)
-            {
-                throw ExceptionBuilder.CreateBindingSourceReturnedNull();
-            }
             bindingSourcesInternalField.Add(source);
             _InternalViewManager.AddBindingSourceProperty(source);
             return source;
