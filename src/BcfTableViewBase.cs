@@ -432,9 +432,8 @@ namespace MelbeBex.ViewModel.Forms
 
 		PropertyDescriptorCollection ITypedList.GetItemProperties (PropertyDescriptor[] listAccessors)
 		{
-			// Only null falls back to this table. An empty array is not handled here and would
-			// fail on the index below, unlike GetListName.
-			if (listAccessors == null) {
+			// Null or an empty array falls back to this table, as in GetListName.
+			if (listAccessors == null || listAccessors.Length == 0) {
 				return viewManagerField.GetRowViewProperties (tableField);
 			}
 			PropertyDescriptor propertyDescriptor = listAccessors [listAccessors.Length - 1];

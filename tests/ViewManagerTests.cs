@@ -108,6 +108,7 @@ namespace MelbeBex.ViewModel.Forms.Tests
 
             var columns = list.GetItemProperties(new[] { tables["Customer"] });
             Assert.Equal(new[] { "Name", "City", "CustomerOrders" }, columns.Cast<PropertyDescriptor>().Select(p => p.Name));
+            Assert.Equal(columns, ((ITypedList)this.Customers).GetItemProperties(new PropertyDescriptor[0]));
             var annaView = this.Customers.GetRowViewAt(0);
             Assert.Equal("Anna", columns["Name"].GetValue(annaView));
             Assert.Equal(DBNull.Value, columns["City"].GetValue(this.Customers.GetRowViewAt(1)));
