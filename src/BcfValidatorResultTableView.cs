@@ -273,6 +273,11 @@ namespace MelbeBex.ViewModel.Forms
                 if (!disposedField)
                 {
                     UnWire();
+                    // Item views are cleaned up as when they leave the list.
+                    foreach (TValidatorResultView item in Items)
+                    {
+                        item.Cleanup();
+                    }
                 }
                 disposedField = true;
             }
