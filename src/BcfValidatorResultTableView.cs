@@ -224,7 +224,17 @@ namespace MelbeBex.ViewModel.Forms
                 case BcfValidatorResultCollectionChangeAction.Modify:
                     {
                         TValidatorResultView resultViewItem = Items.FirstOrDefault(i => i.GetValidatorCell().Equals(e.ValidatorResult.CellContent.ValidatorCell));
-                        if (resultViewItem != null)
+                        // The modified result passes the filter again: it is added when it was
+                        // not listed, and removed when it no longer passes.
+                        if (resultViewItem == null)
+                        {
+                            goto case BcfValidatorResultCollectionChangeAction.Add;
+                        }
+                        else if (!filterFunctionField(e.ValidatorResult))
+                        {
+                            goto case BcfValidatorResultCollectionChangeAction.Remove;
+                        }
+                        else
                         {
                             var idx = IndexOf(resultViewItem);
                             // result has been modified somehow, but the items list does not combine informations.
