@@ -504,7 +504,7 @@ namespace MelbeBex.ViewModel.Forms
 
 			if (this.DataSet.Tables.Contains(tableName) == false)
 			{
-				throw new ArgumentException("table not found", tableName);
+				throw new ArgumentException("table not found", "tableName");
 			}
 
 			BcfTable table = this.DataSet.Tables[tableName];
