@@ -136,12 +136,11 @@ namespace MelbeBex.ViewModel.Forms
             BcfRelation relation = DataSet.Relations[relationName];
             BcfTransaction transaction = NavigationRepository.BeginTransaction();
 
-            BcfNavigationRow navigationRow;
             var allSources = NavigationRepository.BcfViewTable.First();
             TBindingSource source;
             try
             {
-                navigationRow = NavigationRepository.BcfNavigationTable.AddNewRow(new Dictionary<string, object> { { "Key", name } });
+                BcfNavigationRow navigationRow = NavigationRepository.BcfNavigationTable.AddNewRow(new Dictionary<string, object> { { "Key", name } });
                 navigationRow.SourcesRow = parent.NavigationRow;
                 navigationRow.AllSourcesRow = allSources;
                 // As in the root case, the factory runs before the commit, so a failing factory
